@@ -25,8 +25,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2EnvironmentOptions
     {
-        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null, string language = null,
-            string targetCompatibleBrowserVersion = null, bool allowSingleSignOnUsingOSPrimaryAccount = false) { }
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { }
     }
 
     public class CoreWebView2Environment
@@ -35,8 +34,8 @@ namespace Microsoft.Web.WebView2.Core
 
         // Como el cargador de verdad: la carpeta del navegador es el argumento o, sin él, la variable
         // WEBVIEW2_BROWSER_EXECUTABLE_FOLDER; si se nombra y no existe, no hay motor.
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null,
-            string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
+        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder,
+            string userDataFolder, CoreWebView2EnvironmentOptions options)
         {
             return Task.Run(() =>
             {
@@ -301,7 +300,7 @@ namespace Microsoft.Web.WebView2.WinForms
             set { Pagina.BackColor = value; }
         }
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(this);
             return Task.FromResult(0);
