@@ -148,7 +148,7 @@ namespace RalneVia
                     Path.Combine(Programa.Carpeta, "perfil"), opciones);
                 await vista.EnsureCoreWebView2Async(entorno);
             }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            catch (WebView2RuntimeNotFoundException)
             {
                 // No engine installed: SinMotor falls back to Edge or offers the install page,
                 // then closes this window.
