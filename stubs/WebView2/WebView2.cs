@@ -5,7 +5,6 @@
  * links and the buttons that post a message to the program; it runs no script and applies no style.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -65,7 +64,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public enum CoreWebView2WebErrorStatus
     {
-        Unknown = 0, CannotConnect = 12, HostNameNotResolved = 13, OperationCanceled = 14
+        Unknown = 0, OperationCanceled = 14
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
@@ -104,7 +103,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         private const RegexOptions Opciones = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         private readonly WebView2 vista;
-        private readonly List<string> guiones = new List<string>();
+        private int guiones;
         private string actual, titulo;
 
         internal CoreWebView2(WebView2 vista)
@@ -120,11 +119,10 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 
-        // Se guarda el guion, pero este sustituto no ejecuta ninguno.
+        // Este sustituto no ejecuta guiones: solo da a cada uno su número.
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
         {
-            guiones.Add(javaScript);
-            return Task.FromResult(guiones.Count.ToString());
+            return Task.FromResult((++guiones).ToString());
         }
 
         // La descarga va aparte, para no bloquear la ventana; el final vuelve a su hilo.
@@ -134,21 +132,13 @@ namespace Microsoft.Web.WebView2.Core
             Task.Run(() =>
             {
                 string html = null;
-                var estado = CoreWebView2WebErrorStatus.Unknown;
                 try
                 {
                     using (var cliente = new WebClient { Encoding = Encoding.UTF8 })
                         html = cliente.DownloadString(uri);
                 }
-                catch (WebException ex)
-                {
-                    if (ex.Status == WebExceptionStatus.NameResolutionFailure)
-                        estado = CoreWebView2WebErrorStatus.HostNameNotResolved;
-                    else if (ex.Status == WebExceptionStatus.ConnectFailure)
-                        estado = CoreWebView2WebErrorStatus.CannotConnect;
-                }
                 catch (Exception) { }
-                try { vista.BeginInvoke(new Action(() => Terminar(uri, html, estado))); }
+                try { vista.BeginInvoke(new Action(() => Terminar(uri, html, CoreWebView2WebErrorStatus.Unknown))); }
                 catch (InvalidOperationException) { }   // la ventana ya se cerró
             });
         }
